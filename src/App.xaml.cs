@@ -1,0 +1,8 @@
+namespace WpfApplication1 {
+
+    /// <summary>
+    /// Логика взаимодействия для App.xaml
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
