@@ -17,17 +17,23 @@ namespace WpfApplication1
             while (EnumDisplayDevices(null, monitorId, ref d1, 0))
             {
                 IntPtr monitorDC = CreateDC(null, d1.DeviceName, null, IntPtr.Zero);
-                // Devices that give no DC are left out, so monitors holds only DCs that must be
-                // deleted on close.
+                // Devices that give no DC, or whose ramp cannot be read, are left out, so monitors
+                // holds only DCs with a saved ramp that must be put back and deleted on close.
                 if (monitorDC != IntPtr.Zero)
                 {
                     DisplayParams params_ = new DisplayParams();
                     params_.dc = monitorDC;
                     params_.defaultRamp = new RAMP();
                     // The original ramp is kept so the close handler can put it back unchanged.
-                    GetDeviceGammaRamp(monitorDC, ref params_.defaultRamp);
-                    params_.defaultBrightness = getBrightness(params_.defaultRamp);
-                    monitors.Add(params_);
+                    if (GetDeviceGammaRamp(monitorDC, ref params_.defaultRamp))
+                    {
+                        params_.defaultBrightness = getBrightness(params_.defaultRamp);
+                        monitors.Add(params_);
+                    }
+                    else
+                    {
+                        DeleteDC(monitorDC);
+                    }
                 }
                 ++monitorId;
             }
