@@ -11,24 +11,24 @@ namespace WpfApplication1
         public MainWindow()
         {
             InitializeComponent();
-            DISPLAY_DEVICE d1 = new DISPLAY_DEVICE(0);
+            DISPLAY_DEVICE displayDevice = new DISPLAY_DEVICE(0);
             uint monitorId = 0;
             // The index increases until EnumDisplayDevices reports no device at that position.
-            while (EnumDisplayDevices(null, monitorId, ref d1, 0))
+            while (EnumDisplayDevices(null, monitorId, ref displayDevice, 0))
             {
-                IntPtr monitorDC = CreateDC(null, d1.DeviceName, null, IntPtr.Zero);
+                IntPtr monitorDC = CreateDC(null, displayDevice.DeviceName, null, IntPtr.Zero);
                 // Devices that give no DC, or whose ramp cannot be read, are left out, so monitors
                 // holds only DCs with a saved ramp that must be put back and deleted on close.
                 if (monitorDC != IntPtr.Zero)
                 {
-                    DisplayParams params_ = new DisplayParams();
-                    params_.dc = monitorDC;
-                    params_.defaultRamp = new RAMP();
+                    DisplayParams displayParams = new DisplayParams();
+                    displayParams.dc = monitorDC;
+                    displayParams.defaultRamp = new RAMP();
                     // The original ramp is kept so the close handler can put it back unchanged.
-                    if (GetDeviceGammaRamp(monitorDC, ref params_.defaultRamp))
+                    if (GetDeviceGammaRamp(monitorDC, ref displayParams.defaultRamp))
                     {
-                        params_.defaultBrightness = getBrightness(params_.defaultRamp);
-                        monitors.Add(params_);
+                        displayParams.defaultBrightness = getBrightness(displayParams.defaultRamp);
+                        monitors.Add(displayParams);
                     }
                     else
                     {
