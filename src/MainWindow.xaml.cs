@@ -41,12 +41,11 @@ namespace WpfApplication1
 
         private void sliderBrightness_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {
-            double Value = sliderBrightness.Value;
             foreach (DisplayParams param in monitors)
             {
                 // The slider scales each screen's own starting brightness, so a value of 1 gives a
                 // linear ramp at that brightness rather than the saved original curve.
-                RAMP rampEx = createBrightnessRamp((float)(Value * param.defaultBrightness));
+                RAMP rampEx = createBrightnessRamp((float)(sliderBrightness.Value * param.defaultBrightness));
                 SetDeviceGammaRamp(param.dc, ref rampEx);
             }
         }
@@ -100,10 +99,10 @@ namespace WpfApplication1
             {
                 cb = 0;
                 StateFlags = flags;
-                DeviceName = new string((char)32, 32);
-                DeviceString = new string((char)32, 128);
-                DeviceID = new string((char)32, 128);
-                DeviceKey = new string((char)32, 128);
+                DeviceName = new string(' ', 32);
+                DeviceString = new string(' ', 128);
+                DeviceID = new string(' ', 128);
+                DeviceKey = new string(' ', 128);
                 cb = System.Runtime.InteropServices.Marshal.SizeOf(this);
             }
         }
@@ -142,7 +141,7 @@ namespace WpfApplication1
         /// </summary>
         public static RAMP createBrightnessRamp(float brightness)
         {
-            ushort mn = 0, mx = (ushort)0xffff;
+            ushort mn = 0, mx = 0xffff;
             if (brightness > 1)
             {
                 mn = (ushort)((brightness - 1) * 0xffff);
